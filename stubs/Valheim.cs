@@ -134,7 +134,6 @@ public class PersistentEventSystem : MonoBehaviour
 {
     public class Event
     {
-        public string m_name;
         public Vector3 m_position;
         public float m_radius;
     }
