@@ -24,14 +24,14 @@ internal static class AutoRules
         public float Rate;
     }
 
-    private static readonly System.Reflection.FieldInfo SpawnInstances =
+    private static readonly FieldInfo SpawnInstances =
         HarmonyLib.AccessTools.Field(typeof(SpawnSystem), "m_instances");
 
-    private static readonly System.Collections.Generic.Dictionary<string, Info> Cache = new(StringComparer.Ordinal);
+    private static readonly Dictionary<string, Info> Cache = new(StringComparer.Ordinal);
     // creatures already in the auto list, so each is written once
-    private static readonly System.Collections.Generic.HashSet<string> Written = new(StringComparer.Ordinal);
+    private static readonly HashSet<string> Written = new(StringComparer.Ordinal);
     // AutoExcluded, parsed, re-read whenever the value changes
-    private static System.Collections.Generic.HashSet<string> _excluded = new(StringComparer.Ordinal);
+    private static HashSet<string> _excluded = new(StringComparer.Ordinal);
 
     internal static void SetExcluded(string value)
     {
@@ -111,7 +111,7 @@ internal static class AutoRules
         }
 
         // where it appears, read through SpawnSystem.m_instances
-        var all = SpawnInstances?.GetValue(null) as System.Collections.Generic.List<SpawnSystem>;
+        var all = SpawnInstances?.GetValue(null) as List<SpawnSystem>;
         SpawnSystem system = all?.FirstOrDefault(s => s);
         if (!system) return null; // the lists have not loaded yet
 
