@@ -206,10 +206,15 @@ internal static class DropRules
     /// </summary>
     internal static int BiomeTier(int biomes)
     {
-        int[] bits = { 1, 8, 2, 256, 4, 16, 512, 32, 64 };
+        Heightmap.Biome[] bits =
+        {
+            Heightmap.Biome.Meadows, Heightmap.Biome.BlackForest, Heightmap.Biome.Swamp, Heightmap.Biome.Ocean,
+            Heightmap.Biome.Mountain, Heightmap.Biome.Plains, Heightmap.Biome.Mistlands, Heightmap.Biome.AshLands,
+            Heightmap.Biome.DeepNorth
+        };
         int[] tiers = { 0, 1, 2, 2, 3, 4, 5, 6, 7 };
         for (int i = 0; i < bits.Length; i++)
-            if ((biomes & bits[i]) != 0) return tiers[i]; // first match only; tiers are from lowest up
+            if ((biomes & (int)bits[i]) != 0) return tiers[i]; // first match only; tiers are from lowest up
         return -1; // no biome the mod knows: leave it alone
     }
 
