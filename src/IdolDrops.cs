@@ -39,23 +39,23 @@ internal static class AddIdol
         if (!character) return;
 
         string creature = Utils.GetPrefabName(__instance.gameObject);
-        string added = null;
+        string autoSource = null;
         if (!Plugin.Rules.TryGetValue(creature, out Rule rule) &&
-            !AutoRules.TryGet(character, creature, out rule, out added)) return;
+            !AutoRules.TryGet(character, creature, out rule, out autoSource)) return;
 
-        string nope = SkipReason(character, rule.Boss, out string note);
+        string skip = SkipReason(character, rule.Boss, out string note);
         // a creature that already drops an idol gets no second one
-        if (nope == null && __result.Any(d => d.Key && d.Key.name.StartsWith("Upgrader")))
-            nope = "it already drops an idol";
-        if (nope != null)
+        if (skip == null && __result.Any(d => d.Key && d.Key.name.StartsWith("Upgrader")))
+            skip = "it already drops an idol";
+        if (skip != null)
         {
-            if (Plugin.LogDrops.Value) Plugin.Log.LogInfo($"{creature}: no idol, {nope}");
+            if (Plugin.LogDrops.Value) Plugin.Log.LogInfo($"{creature}: no idol, {skip}");
             return;
         }
 
         // weapon or armor idol, rolled once per drop
         bool weapon = UnityEngine.Random.value * 100f < Plugin.WeaponShare.Value;
-        string how = added == null ? "" : $" (auto, tier from {added})";
+        string how = autoSource == null ? "" : $" (auto, tier from {autoSource})";
         if (rule.Boss)
         {
             // a boss is a certain drop at its arena tier
